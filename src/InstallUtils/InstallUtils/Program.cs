@@ -21,12 +21,12 @@ namespace InstallUtils
          */
         private const string param_fqdn = "-SETFQDN";
         private const string param_addcert = "-ADDCERTIFICATE"; 
-        private const string batch_file = ".\\InstallUtilsOut.bat";
+        private const string batch_file = "InstallUtilsOut.bat";
 
-        public static string derfile = "\"..\\..\\CertHost.der\"";
-        public static string keytool = "\"..\\jre\\bin\\keytool\"";
-        public static string keystore = "\"..\\etc\\keystore\"";
-        public static string keystoreR = "..\\etc\\keystore";
+        public static string derfile = "\"" + Path.Combine("..", "..", "CertHost.der") + "\"";
+        public static string keytool = Path.Combine("..", "jre", "bin", "keytool");
+        public static string keystore = "\"" + Path.Combine("..", "etc", "keystore") + "\"";
+        public static string keystoreR = Path.Combine("..", "etc", "keystore");
         public static string argadd = string.Empty;
         public static string argdelete = string.Empty;
         public static string argaddlog = string.Empty;
