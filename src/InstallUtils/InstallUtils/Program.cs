@@ -57,7 +57,7 @@ namespace InstallUtils
                 return System.Environment.MachineName;
             }
         }
-        public static void CrateLogFile()
+        public static void CreateLogFile()
         {
             try
             {
@@ -96,7 +96,7 @@ namespace InstallUtils
             int retval = 0, waitCount = 0, i = 0;
             bool readonlyerror = false;
             try{
-                CrateLogFile();
+                CreateLogFile();
                 sw = new StreamWriter(LogFileName);
                 Log("Number of arguments Passed :" + args.Length.ToString());
                 for (i = 0; i < args.Length; i++)
