@@ -52,7 +52,7 @@ namespace InstallUtils
             catch (Exception e)
             {
                 Log("error in getting fqdn name Returning Machinename :" + System.Environment.MachineName);
-                Log("Exception :" + e.Message.ToString());
+                Log("Exception :" + e.Message);
                 Console.WriteLine("Error occured while retrieving FQDN of the host" + e.Message);
                 return System.Environment.MachineName;
             }
@@ -82,7 +82,7 @@ namespace InstallUtils
         {
             try
             {
-                string Buffer = System.DateTime.Now.ToShortDateString().ToString() + " " + System.DateTime.Now.ToLongTimeString().ToString() + " ==> ";
+                string Buffer = System.DateTime.Now.ToShortDateString() + " " + System.DateTime.Now.ToLongTimeString() + " ==> ";
                 sw.WriteLine(Buffer + Msg);
             }
             catch (Exception e)
@@ -185,8 +185,8 @@ namespace InstallUtils
                         catch (Exception e)
                         {
                             Log("Command to Delete the Certificate failed");
-                            Log("Exception :" + e.Message.ToString());
-                            Console.Error.WriteLine(e.Message.ToString());
+                            Log("Exception :" + e.Message);
+                            Console.Error.WriteLine(e.Message);
                             retval = 1;
                         }
                         p.StartInfo.FileName = keytool;
@@ -199,8 +199,8 @@ namespace InstallUtils
                         catch (Exception e)
                         {
                             Log("Command to Add the Certificate failed");
-                            Log("Exception :" + e.Message.ToString());
-                            Console.Error.WriteLine(e.Message.ToString());
+                            Log("Exception :" + e.Message);
+                            Console.Error.WriteLine(e.Message);
                             retval = 1;
                         }
                         try
@@ -232,9 +232,9 @@ namespace InstallUtils
             catch (Exception e)
             {
                 retval = 1;
-                Log("Exception in main:" + e.Message.ToString());
+                Log("Exception in main:" + e.Message);
                 sw.Close();
-                Console.Error.WriteLine(e.Message.ToString());
+                Console.Error.WriteLine(e.Message);
             }
             // Return
             return retval;
